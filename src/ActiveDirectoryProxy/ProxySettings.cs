@@ -293,9 +293,9 @@ namespace ActiveDirectoryProxy
                             if (line == "domain")
                                 this._ad_domain = lineText;
 
-                            //Domain
-                            if (line == "domain")
-                                this._ad_domain = lineText;
+                            //Protocol
+                            if (line == "protocol")
+                                this._protocol = lineText;
 
                             //Listening ip
                             if (line == "ip")
