@@ -27,6 +27,10 @@ namespace Tests
 
         public TestServer(Action<ProxySettings> configure = null)
         {
+            // ActiveDirectory keeps a remote server that an earlier server in this process set.
+            ActiveDirectory.setRemoteServer("");
+            ActiveDirectory.setRemotePort("");
+            ActiveDirectory.removeEntry();
             ProxySettings settings = NewSettings(Folder);
             settings.setIp("127.0.0.1");
             settings.setPort(Port);
@@ -79,6 +83,24 @@ namespace Tests
         public XmlDocument Send(string request, string key = SmeKey)
         {
             return Send(Port, request, key);
+        }
+
+        public XmlDocument Command(string command, string elements = "")
+        {
+            return Send("<?xml version=\"1.0\"?><request><command>" + command + "</command>" + elements + "</request>");
+        }
+
+        // useremote 0 reaches the domain by its name; 1 goes to remoteserver:remoteport.
+        public static TestServer InMode(int useRemote, Action<ProxySettings> configure = null)
+        {
+            return new TestServer(settings =>
+            {
+                settings.setUseRemote(useRemote);
+                settings.setRemoteServer("localhost");
+                settings.setRemotePort("389");
+                if (configure != null)
+                    configure(settings);
+            });
         }
 
         public static string Status(XmlDocument response)
