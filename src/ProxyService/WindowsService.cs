@@ -15,6 +15,13 @@ namespace ProxyService
         public const string SERVICENAME = "ZensaZa";
         #endregion
 
+        #region Constructor
+        public WindowsService()
+        {
+            InitializeComponent();
+        }
+        #endregion
+
         #region Public static methods
         public static bool IsServiceInstalled()
         {
