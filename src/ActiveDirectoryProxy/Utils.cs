@@ -12,6 +12,7 @@ namespace ActiveDirectoryProxy
 
         public static string logFilePath = "";
 
+        [ThreadStatic]
         private static String _error;
         public static String getError()
         {
@@ -25,20 +26,25 @@ namespace ActiveDirectoryProxy
 
         public static string EncodeTo3DES(string data, string key)
         {
-            if (key == null || key.Length < 24)
+            if (key == null || key.Length < 32)
             {
-                key = "12345678901234567890123456789012";
+                throw new CryptographicException("The key must have at least 32 characters.");
             }
 
-            return Utils.EncodeToBase64(Utils.EncodeTo3DES(System.Text.Encoding.UTF8.GetBytes(data), System.Text.Encoding.ASCII.GetBytes(key.Substring(0, 24)), System.Text.Encoding.ASCII.GetBytes(key.Substring(24))));
+            byte[] _out = Utils.EncodeTo3DES(System.Text.Encoding.UTF8.GetBytes(data), System.Text.Encoding.ASCII.GetBytes(key.Substring(0, 24)), System.Text.Encoding.ASCII.GetBytes(key.Substring(24, 8)));
+            if (_out == null)
+                throw new CryptographicException(_error);
+            return Utils.EncodeToBase64(_out);
         }
         public static string DecodeFrom3DES(string data, string key)
         {
-            if (key == null || key.Length < 24)
+            if (key == null || key.Length < 32)
             {                
-                key = "12345678901234567890123456789012";
+                throw new CryptographicException("The key must have at least 32 characters.");
             }
-            string _out = Utils.DecodeFrom3DES(DecodeFromBase64toBytes(data), System.Text.Encoding.ASCII.GetBytes(key.Substring(0, 24)), System.Text.Encoding.ASCII.GetBytes(key.Substring(24)));
+            string _out = Utils.DecodeFrom3DES(DecodeFromBase64toBytes(data), System.Text.Encoding.ASCII.GetBytes(key.Substring(0, 24)), System.Text.Encoding.ASCII.GetBytes(key.Substring(24, 8)));
+            if (_out == null)
+                throw new CryptographicException(_error);
 
             _out = _out.Trim('\0');
             _out = _out.Trim((char) 1);
@@ -133,7 +139,7 @@ namespace ActiveDirectoryProxy
                 ICryptoTransform ic = des.CreateDecryptor();
                 byte[] fromEncrypt = ic.TransformFinalBlock(toDecrypt, 0, toDecrypt.Length);
 
-                return System.Text.Encoding.ASCII.GetString(fromEncrypt);
+                return System.Text.Encoding.UTF8.GetString(fromEncrypt);
             }
             catch (CryptographicException ce)
             {
