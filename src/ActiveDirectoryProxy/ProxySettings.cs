@@ -157,76 +157,80 @@ namespace ActiveDirectoryProxy
             System.IO.Directory.CreateDirectory(ProxySettings.settingsFilePath);
 
             XmlTextWriter textWriter = new XmlTextWriter(_fileName, null);
+            try
+            {
+                // writes the xml declaration
+                textWriter.WriteStartDocument();
 
-            // writes the xml declaration
-            textWriter.WriteStartDocument();
+                // starts the root element
+                textWriter.WriteStartElement("Settings");
 
-            // starts the root element
-            textWriter.WriteStartElement("Settings");
+                //Sme Key
+                textWriter.WriteStartElement("smekey", "");
+                textWriter.WriteString(this._sme_key);
+                textWriter.WriteEndElement();
 
-            //Sme Key
-            textWriter.WriteStartElement("smekey", "");
-            textWriter.WriteString(this._sme_key);
-            textWriter.WriteEndElement();
+                //Ad username
+                textWriter.WriteStartElement("adusername", "");
+                textWriter.WriteString(this._ad_username);
+                textWriter.WriteEndElement();
 
-            //Ad username
-            textWriter.WriteStartElement("adusername", "");
-            textWriter.WriteString(this._ad_username);
-            textWriter.WriteEndElement();
+                //Ad password
+                textWriter.WriteStartElement("adpassword", "");
+                textWriter.WriteString(Utils.EncodeTo3DES(this._ad_password, _encription_key));
+                textWriter.WriteEndElement();
 
-            //Ad password
-            textWriter.WriteStartElement("adpassword", "");
-            textWriter.WriteString(Utils.EncodeTo3DES(this._ad_password, _encription_key));
-            textWriter.WriteEndElement();
+                //domain
+                textWriter.WriteStartElement("domain", "");
+                textWriter.WriteString(this._ad_domain);
+                textWriter.WriteEndElement();
 
-            //domain
-            textWriter.WriteStartElement("domain", "");
-            textWriter.WriteString(this._ad_domain);
-            textWriter.WriteEndElement();
+                //Use negotiate
+                textWriter.WriteStartElement("usenegotiate", "");
+                textWriter.WriteString(this._use_negotiate.ToString());
+                textWriter.WriteEndElement();
 
-            //Use negotiate
-            textWriter.WriteStartElement("usenegotiate", "");
-            textWriter.WriteString(this._use_negotiate.ToString());
-            textWriter.WriteEndElement();
+                //Use remote
+                textWriter.WriteStartElement("useremote", "");
+                textWriter.WriteString(this._use_remote.ToString());
+                textWriter.WriteEndElement();
 
-            //Use remote
-            textWriter.WriteStartElement("useremote", "");
-            textWriter.WriteString(this._use_remote.ToString());
-            textWriter.WriteEndElement();
+                //Remote server
+                textWriter.WriteStartElement("remoteserver", "");
+                textWriter.WriteString(this._remote_server);
+                textWriter.WriteEndElement();
 
-            //Remote server
-            textWriter.WriteStartElement("remoteserver", "");
-            textWriter.WriteString(this._remote_server);
-            textWriter.WriteEndElement();
+                //Remote port
+                textWriter.WriteStartElement("remoteport", "");
+                textWriter.WriteString(this._remote_port);
+                textWriter.WriteEndElement();
 
-            //Remote port
-            textWriter.WriteStartElement("remoteport", "");
-            textWriter.WriteString(this._remote_port);
-            textWriter.WriteEndElement();
+                //Protocol
+                textWriter.WriteStartElement("protocol", "");
+                textWriter.WriteString(this._protocol.ToString());
+                textWriter.WriteEndElement();
 
-            //Protocol
-            textWriter.WriteStartElement("protocol", "");
-            textWriter.WriteString(this._protocol.ToString());
-            textWriter.WriteEndElement();
+                //listening ip
+                textWriter.WriteStartElement("ip", "");
+                textWriter.WriteString(this._bind_ip.ToString());
+                textWriter.WriteEndElement();
 
-            //listening ip
-            textWriter.WriteStartElement("ip", "");
-            textWriter.WriteString(this._bind_ip.ToString());
-            textWriter.WriteEndElement();
+                //listening port            
+                textWriter.WriteStartElement("port", "");
+                textWriter.WriteString(this._port.ToString());
+                textWriter.WriteEndElement();
 
-            //listening port            
-            textWriter.WriteStartElement("port", "");
-            textWriter.WriteString(this._port.ToString());
-            textWriter.WriteEndElement();
+                // closes the root element
+                textWriter.WriteEndElement();
 
-            // closes the root element
-            textWriter.WriteEndElement();
-
-            // ends the document
-            textWriter.WriteEndDocument();
-
-            // close the XmlTextWriter
-            textWriter.Close();
+                // ends the document
+                textWriter.WriteEndDocument();
+            }
+            finally
+            {
+                // close the XmlTextWriter
+                textWriter.Close();
+            }
         }
         public bool read()
         {
@@ -317,7 +321,8 @@ namespace ActiveDirectoryProxy
                 catch (System.Exception goe)
                 {
                     Utils.logIt(goe.Message);
-                    ;
+                    this._error = goe.Message;
+                    _bolReturn = false;
                 }
                 textReader.Close();
             }
