@@ -77,11 +77,29 @@ namespace Tests
                 Assert.Contains("Sales", all);
                 Assert.Contains("Support", all);
 
-                Assert.Equal(new[] { "Sales" }, Roles(server.Command("getAllRoles", "<search>Sa</search>")));
+                Assert.Equal(new[] { "Sales" }, Roles(server.Command("getAllRoles", "<search>sa</search>")));
 
                 XmlDocument page = server.Command("getAllRoles", "<page>2</page><itemsperpage>2</itemsperpage>");
                 Assert.Equal(all.Skip(2).Take(2), Roles(page));
                 Assert.Equal(all.Count.ToString(), TestServer.Field(page, "total"));
+            }
+        }
+
+        [Fact]
+        public void AFetchAfterAFailedOneReportsNoError()
+        {
+            using (TestServer server = TestServer.InMode(0))
+            {
+                // A request hands the settings' account and domain to ActiveDirectory.
+                Assert.Equal("test", TestServer.Status(server.Command("test")));
+                ActiveDirectory ad = new ActiveDirectory();
+                ad.FetchUsers("", "(", "", 0, 0, 0);
+                Assert.NotEqual("", ad.getError());
+                ad.FetchUsers("", "", "", 0, 0, 0);
+                Assert.Equal("", ad.getError());
+                ad.FetchUsers("", "(", "", 0, 0, 0);
+                ad.FetchRoles("", "", "");
+                Assert.Equal("", ad.getError());
             }
         }
 

@@ -137,10 +137,16 @@ namespace ActiveDirectoryProxy
 
             DirectoryEntry dirEntry = new System.DirectoryServices.DirectoryEntry(connectionStr, ad_username, ad_password);
             dirEntry.AuthenticationType = AuthenticationTypes.Secure;
-            // Sets the record, may throw an exception if the login
-            // fails.
-            Object adObject = dirEntry.NativeObject;
-            dirEntry.Close();
+            try
+            {
+                // Sets the record, may throw an exception if the login
+                // fails.
+                Object adObject = dirEntry.NativeObject;
+            }
+            finally
+            {
+                dirEntry.Close();
+            }
 
             return true;
         }
@@ -212,10 +218,9 @@ namespace ActiveDirectoryProxy
         {
             Boolean result = false;
             _error = "";
+            PrincipalContext principalContext = null;
             try
             {
-                PrincipalContext principalContext = null;
-
                 // Edge case, this allows remote authentication
                 if (_remote_server != "")
                 {
@@ -255,6 +260,11 @@ namespace ActiveDirectoryProxy
                 _error = "Active Directory: " + ex.Message;
                 Utils.logIt(ex.StackTrace);
             }
+            finally
+            {
+                if (principalContext != null)
+                    principalContext.Dispose();
+            }
 
             return result;
         }
@@ -269,13 +279,16 @@ namespace ActiveDirectoryProxy
             StringBuilder temp = new StringBuilder();
 
             _users = new List<ActiveDirectoryUserItem>();
+            _error = "";
 
             DirectoryEntry dirEntry = null;
+            SearchResultCollection adcol = null;
             Boolean direntry_created = false;
             int dummycnt = 0;
             try
             {
                 dirEntry = GetDirectoryEntry(ldapstr);
+                direntry_created = true;
 
                 using (DirectorySearcher search = new DirectorySearcher(dirEntry, "(&(objectCategory=Person)(objectClass=user)" + termsearch + buildLDAPSearch(ldapsearch) + ")"))
                 {
@@ -295,11 +308,8 @@ namespace ActiveDirectoryProxy
                     search.PropertiesToLoad.Add("mail");
                     search.Sort = new SortOption("samaccountname", SortDirection.Ascending);
 
-                    SearchResultCollection adcol = search.FindAll();
+                    adcol = search.FindAll();
 
-                    // direntry_created is set only once FindAll has run and the entry shows
-                    // properties. If an earlier call throws, the finally block leaves a per-call
-                    // entry open.
                     if (dirEntry.Properties.Count > 0)
                     {
                         direntry_created = true;
@@ -369,6 +379,8 @@ namespace ActiveDirectoryProxy
             }
             finally
             {
+                if (adcol != null)
+                    adcol.Dispose();
                 if (dirEntry != null)
                 {
                     // Only an entry built from a caller-supplied LDAP string is closed here. An
@@ -398,23 +410,27 @@ namespace ActiveDirectoryProxy
 
         /// <summary>
         /// Group names are de-duplicated across results. Unlike FetchUsers, there is no size limit
-        /// here, and _error is not cleared before the search.
+        /// here.
         /// </summary>
         public List<string> FetchRoles(string ldapstr, string ldapsearch, string termsearch)
         {
             StringBuilder temp = new StringBuilder();
 
             List<string> _roles = new List<string>();
+            _error = "";
 
             DirectoryEntry dirEntry = null;
+            DirectorySearcher search = null;
+            SearchResultCollection adcol = null;
             Boolean direntry_created = false;
             try
             {
                 dirEntry = GetDirectoryEntry(ldapstr);
+                direntry_created = true;
 
                 ActiveDirectoryUserItem user = new ActiveDirectoryUserItem();
 
-                DirectorySearcher search = new DirectorySearcher(dirEntry, "(&(objectClass=group)" + termsearch + buildLDAPSearch(ldapsearch) + ")");
+                search = new DirectorySearcher(dirEntry, "(&(objectClass=group)" + termsearch + buildLDAPSearch(ldapsearch) + ")");
                 search.ServerTimeLimit = TimeSpan.FromSeconds(25);
 
                 // Need a paged search for greater than 1000, AD reports 1000
@@ -423,7 +439,7 @@ namespace ActiveDirectoryProxy
                 search.PropertiesToLoad.Add("name");
                 search.Sort = new SortOption("name", SortDirection.Ascending);
 
-                SearchResultCollection adcol = search.FindAll();
+                adcol = search.FindAll();
 
                 if (dirEntry.Properties.Count > 0)
                 {
@@ -454,6 +470,10 @@ namespace ActiveDirectoryProxy
             }
             finally
             {
+                if (adcol != null)
+                    adcol.Dispose();
+                if (search != null)
+                    search.Dispose();
                 if (dirEntry != null)
                 {
                     if (ldapstr != "")

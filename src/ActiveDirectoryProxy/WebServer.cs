@@ -139,6 +139,7 @@ namespace ActiveDirectoryProxy
                 catch (Exception e)
                 {
                         Utils.logIt(e.Message + "\r\n" + e.Source + "\r\n" + e.StackTrace,3);
+                        context.Response.Abort();
                 }
 
 
@@ -403,7 +404,7 @@ namespace ActiveDirectoryProxy
                                     {
                                         string it = result[x];
                                         
-                                        if (it.IndexOf(search) != 0)
+                                        if (it.ToLower().IndexOf(search.ToLower()) != 0)
                                         {
                                             result.RemoveAt(x);
                                         }

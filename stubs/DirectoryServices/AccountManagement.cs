@@ -16,7 +16,7 @@ namespace System.DirectoryServices.AccountManagement
         Negotiate = 1
     }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         private readonly string _host;
         private readonly int _port = 389;
@@ -57,6 +57,11 @@ namespace System.DirectoryServices.AccountManagement
             {
                 return false;
             }
+        }
+
+        // The context holds no connection of its own.
+        public void Dispose()
+        {
         }
     }
 }

@@ -206,9 +206,14 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : ReadOnlyCollection<SearchResult>
+    public class SearchResultCollection : ReadOnlyCollection<SearchResult>, IDisposable
     {
         internal SearchResultCollection(IList<SearchResult> results) : base(results)
+        {
+        }
+
+        // The results are read in full; nothing is left to release.
+        public void Dispose()
         {
         }
     }
