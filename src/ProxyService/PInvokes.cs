@@ -25,11 +25,11 @@ namespace ProxyService
         {
             MB_OK = 0x00000000,
             MB_OKCANCEL = 0x00000001,
-            MB_RETRYCANCEL = 0x00000002,
+            MB_RETRYCANCEL = 0x00000005,
             MB_YESNO = 0x00000004,
-            MB_YESNOCANCEL = 0x00000008,
-            MB_ICONEXCLAMATION = 0x00000010,
-            MB_ICONWARNING = 0x00000020,
+            MB_YESNOCANCEL = 0x00000003,
+            MB_ICONEXCLAMATION = 0x00000030,
+            MB_ICONWARNING = 0x00000030,
             MB_ICONINFORMATION = 0x00000040
         }
         public bool ShowDesktopMessage(string messageText, string messageTitle)

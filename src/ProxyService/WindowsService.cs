@@ -65,11 +65,11 @@ namespace ProxyService
                             {
                                 serviceController.Start();
                                 // Waits up to two minutes for the Running state; a timeout or
-                                // start failure is swallowed by the empty catch.
+                                // start failure is printed and ends with exit code 1.
                                 serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(120000));
                             }
                         }
-                        catch { }
+                        catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
                         break;
                     case "--stop":
                         if (IsServiceInstalled())
@@ -82,7 +82,7 @@ namespace ProxyService
                                 if (serviceController.Status == ServiceControllerStatus.Running)
                                     serviceController.Stop();
                             }
-                            catch { }
+                            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
                         }
                         break;
                     case "--uninstall":
