@@ -67,7 +67,7 @@ namespace Tests
         }
 
         [Fact]
-        public void EncryptionTakesAKeyOf32CharactersAndNoOther()
+        public void EncryptionNeedsAKeyOfAtLeast32CharactersAndHasNoFixedOne()
         {
             ProxySettings.settingsFilePath = TestServer.NewFolder();
             ProxySettings unkeyed = new ProxySettings();
