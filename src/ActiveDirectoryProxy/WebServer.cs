@@ -187,21 +187,21 @@ namespace ActiveDirectoryProxy
 
                         xnode = xdoc.SelectSingleNode("/request/ldapbase");
                         if (xnode != null)
-                            ldapbase = xnode.InnerText.ToString();
+                            ldapbase = xnode.InnerText;
 
                         xnode = xdoc.SelectSingleNode("/request/ldapuser");
                         if (xnode != null)
-                            ldapuser = xnode.InnerText.ToString();
+                            ldapuser = xnode.InnerText;
 
                         xnode = xdoc.SelectSingleNode("/request/ldapgroup");
                         if (xnode != null)
-                            ldapgroup = xnode.InnerText.ToString();
+                            ldapgroup = xnode.InnerText;
                         ldapgroup = "";
 
 
                         xnode = xdoc.SelectSingleNode("/request/ldapgroup");
                         if (xnode != null)
-                            ldapsearch = xnode.InnerText.ToString();
+                            ldapsearch = xnode.InnerText;
 
 
                         if ((command == "test") || (command == "authenficate") || (command=="getAllUsers") || (command=="getAllRoles"))
@@ -274,23 +274,23 @@ namespace ActiveDirectoryProxy
 
                             xnode = xdoc.SelectSingleNode("/request/adddomain");
                             if (xnode != null)
-                                adddomain = int.Parse(xnode.InnerText.ToString());
+                                adddomain = int.Parse(xnode.InnerText);
 
                             xnode = xdoc.SelectSingleNode("/request/useupn");
                             if (xnode != null)
-                                useupn = int.Parse(xnode.InnerText.ToString());
+                                useupn = int.Parse(xnode.InnerText);
 
                             xnode = xdoc.SelectSingleNode("/request/page");
                             if (xnode != null)
-                                page = int.Parse(xnode.InnerText.ToString());
+                                page = int.Parse(xnode.InnerText);
 
                             xnode = xdoc.SelectSingleNode("/request/itemsperpage");
                             if (xnode != null)
-                                itemsperpage = int.Parse(xnode.InnerText.ToString());
+                                itemsperpage = int.Parse(xnode.InnerText);
 
                             xnode = xdoc.SelectSingleNode("/request/search");
                             if (xnode != null)
-                                search = xnode.InnerText.ToString();
+                                search = xnode.InnerText;
 
                             ActiveDirectory ad = new ActiveDirectory();
 
@@ -349,9 +349,7 @@ namespace ActiveDirectoryProxy
                                 //add domain
                                 for (int x = 0; x < result.Count; x++)
                                 {
-                                    ActiveDirectoryUserItem item = result[x];
-                                    item.setDomain(ActiveDirectory.getDomain());
-                                    result[x] = item;
+                                    result[x].setDomain(ActiveDirectory.getDomain());
                                 }
 
 
@@ -378,7 +376,7 @@ namespace ActiveDirectoryProxy
 
                             xnode = xdoc.SelectSingleNode("/request/search");
                             if (xnode != null)
-                                search = xnode.InnerText.ToString();
+                                search = xnode.InnerText;
 
                             ActiveDirectory ad = new ActiveDirectory();
 
@@ -390,11 +388,11 @@ namespace ActiveDirectoryProxy
                                 int itemsperpage = 0;
                                 xnode = xdoc.SelectSingleNode("/request/page");
                                 if (xnode != null)
-                                    page = int.Parse(xnode.InnerText.ToString());
+                                    page = int.Parse(xnode.InnerText);
 
                                 xnode = xdoc.SelectSingleNode("/request/itemsperpage");
                                 if (xnode != null)
-                                    itemsperpage = int.Parse(xnode.InnerText.ToString());
+                                    itemsperpage = int.Parse(xnode.InnerText);
                                 
                                 
                                 if (search != "")
