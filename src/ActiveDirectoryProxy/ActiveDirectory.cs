@@ -196,8 +196,8 @@ namespace ActiveDirectoryProxy
             if (search.Length > 0)
             {
                 // Only the value is escaped, and a trailing wildcard is added to make a prefix
-                // match. For example term "cn", search "a*b" gives "(cn=a\2a*)"... precisely
-                // "(cn=a\2ab*)". The term name itself is not escaped.
+                // match. For example term "cn", search "a*b" gives "(cn=a\2ab*)". The term name
+                // itself is not escaped.
                 search = "(" + term + "=" + escapeLDAPValue(search) + "*)";
             }
             return search;
@@ -345,9 +345,7 @@ namespace ActiveDirectoryProxy
                             user.setUsername(getPropertyValue("samaccountname", searchResult.Properties));
                             user.setName(getPropertyValue("displayname", searchResult.Properties));
                             user.setEmail(getPropertyValue("mail", searchResult.Properties));
-                            // getPropertyValue never returns null, so this fallback does not
-                            // change the result.
-                            user.setUserprincipalname(getPropertyValue("userprincipalname", searchResult.Properties) != null ? getPropertyValue("userprincipalname", searchResult.Properties) : "");
+                            user.setUserprincipalname(getPropertyValue("userprincipalname", searchResult.Properties));
 
                             temp.Append("\r\n\r\n\r\nUser: " + user.getUsername() + "\r\n");
 
@@ -428,8 +426,6 @@ namespace ActiveDirectoryProxy
                 dirEntry = GetDirectoryEntry(ldapstr);
                 direntry_created = true;
 
-                ActiveDirectoryUserItem user = new ActiveDirectoryUserItem();
-
                 search = new DirectorySearcher(dirEntry, "(&(objectClass=group)" + termsearch + buildLDAPSearch(ldapsearch) + ")");
                 search.ServerTimeLimit = TimeSpan.FromSeconds(25);
 
@@ -457,7 +453,7 @@ namespace ActiveDirectoryProxy
                             if (!_roles.Contains(rolename))
                             {
                                 _roles.Add(rolename);
-                                temp.Append("GROUP:" + role.ToString() + "\r\n");
+                                temp.Append("GROUP:" + rolename + "\r\n");
                             }
                         }
                     }
