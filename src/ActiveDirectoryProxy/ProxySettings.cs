@@ -268,12 +268,12 @@ namespace ActiveDirectoryProxy
                                     if (_ad_password != "")
                                         this._ad_password = Utils.DecodeFrom3DES(this._ad_password, _encription_key);
                                 }
-                                catch (Exception goe)
+                                catch (Exception ex)
                                 {
                                     this._ad_password = "";
-                                    this._error = "Can not read Active Directory Administrator Password." + goe.Message;
+                                    this._error = "Can not read Active Directory Administrator Password." + ex.Message;
                                     _bolReturn = false;
-                                    Utils.logIt(goe.Message);
+                                    Utils.logIt(ex.Message);
                                 }
                             }
 
@@ -318,10 +318,10 @@ namespace ActiveDirectoryProxy
                         }
                     }
                 }
-                catch (System.Exception goe)
+                catch (System.Exception ex)
                 {
-                    Utils.logIt(goe.Message);
-                    this._error = goe.Message;
+                    Utils.logIt(ex.Message);
+                    this._error = ex.Message;
                     _bolReturn = false;
                 }
                 textReader.Close();

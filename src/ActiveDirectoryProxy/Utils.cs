@@ -66,9 +66,7 @@ namespace ActiveDirectoryProxy
         public static string EncodeToBase64(byte[] toEncodeAsBytes)
         {
             if (toEncodeAsBytes == null) return "";
-            string returnValue = System.Convert.ToBase64String(toEncodeAsBytes);
-
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
         public static string DecodeFromBase64(string encodedData)

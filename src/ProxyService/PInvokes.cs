@@ -36,7 +36,7 @@ namespace ProxyService
         {
             int resp = 0;
             int sessionID = WTSGetActiveConsoleSessionId();
-            return WTSSendMessage(WTS_CURRENT_SERVER_HANDLE, sessionID, messageTitle, messageTitle.Length, messageText, messageText.Length, 0, 0, out resp, true);
+            return WTSSendMessage(WTS_CURRENT_SERVER_HANDLE, sessionID, messageTitle, messageTitle.Length, messageText, messageText.Length, (int)MessageBoxStyle.MB_OK, 0, out resp, true);
         }
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool LogonUser(
